@@ -44,8 +44,7 @@ namespace USBPowerSensorLibrary
 		// CY7C63000 (MA24108A) Sensor VID and PID (continued)
 		private static string[] SENSOR_VID;
 		/// <summary>
-		/// These arrays are static but are refilled by every constructor. The finalizer sets them
-		/// to null, which affects every other instance as well.
+		/// These arrays are static and shared by every instance, so the finalizer leaves them be.
 		/// </summary>
 		private static string[] SENSOR_PID;
 
@@ -93,8 +92,6 @@ namespace USBPowerSensorLibrary
 		{
 
 			//Clean up
-			SENSOR_PID = null;
-			SENSOR_VID = null;
 			sensorListLocker = null;
 
 			if(detectedList != null)
@@ -250,12 +247,13 @@ namespace USBPowerSensorLibrary
 		public void USBPS_EnableSensorAutoDetection()
 		{
 
-			// The watcher is created once and reused. OnNewPortsArrived is never attached to its
-			// EventArrived event in this class.
+			// The watcher is created once and reused, with OnNewPortsArrived attached to its
+			// EventArrived event.
 			if(watcher == null) 
 			{
 
 				watcher = new ManagementEventWatcher(new WqlEventQuery("SELECT * FROM __InstanceCreationEvent WITHIN 1 WHERE TargetInstance ISA 'Win32_SerialPort'"));
+				watcher.EventArrived += new EventArrivedEventHandler(OnNewPortsArrived);
 
 			}
 
