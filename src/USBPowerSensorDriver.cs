@@ -1,6 +1,7 @@
 using System;
 using System.IO.Ports;
 using System.Collections;
+using System.Globalization;
 using System.Management;
 using System.Threading;
 
@@ -270,8 +271,8 @@ namespace USBPowerSensorLibrary
 		public void USBPS_DisableSensorAutoDetection()
 		{
 
-			// This throws if auto-detection was never enabled, because the watcher is still null.
-			watcher.Stop();
+			// The watcher is still null if auto-detection was never enabled; there is then nothing to stop.
+			watcher?.Stop();
 
 		}   //End function USBPS_DisableSensorAutoDetection for C#
 
@@ -303,8 +304,9 @@ namespace USBPowerSensorLibrary
 
 				// The watcher is stopped while ports are probed so that creation events raised
 				// during the probe do not start a second scan. If anything below throws, the catch
-				// skips the Start call and auto-detection stays off.
-				watcher.Stop();
+				// skips the Start call and auto-detection stays off. Before auto-detection is
+				// enabled there is no watcher, and a refresh only searches.
+				watcher?.Stop();
 
 				// This short pause gives a newly created port time to settle before WMI is
 				// queried.
@@ -320,7 +322,7 @@ namespace USBPowerSensorLibrary
 				newPortList.Clear();
 				newPortList = null;
 
-				watcher.Start();
+				watcher?.Start();
 
 			}
 			catch
@@ -343,6 +345,8 @@ namespace USBPowerSensorLibrary
 		{
 
 			SerialPort serialComms = new SerialPort();
+			// A port that never replies to IDN? times out instead of blocking the scan.
+			serialComms.ReadTimeout = 1000;
 			string serialNum;
 			string[] splitReply;
 
@@ -379,8 +383,7 @@ namespace USBPowerSensorLibrary
 				{
 
 					// One SerialPort object is reused for every port. If a probe fails after Open,
-					// the port stays open and setting PortName on the next pass throws, so later
-					// ports in this scan are skipped.
+					// the catch closes the port so that the next port can be probed.
 					serialComms.PortName = portNumber;
 					// Try to open the recently detected port
 					serialComms.Open();	
@@ -430,7 +433,8 @@ namespace USBPowerSensorLibrary
 				}
 				catch (Exception)
 				{
-					// do nothing
+					// Close the port so the next pass can set PortName.
+					serialComms.Close();
 				}
 
 			}
@@ -483,9 +487,8 @@ namespace USBPowerSensorLibrary
 				foreach (ManagementObject portClass in comPortClassesInstance)
 				{
 
-                    // A port whose PNPDeviceID is null throws here. The catch below then returns
-                    // only the sensors found up to that point.
-                    str = portClass["PNPDeviceID"].ToString();
+                    // A port whose PNPDeviceID is null gives an empty string and is skipped.
+                    str = Convert.ToString(portClass["PNPDeviceID"]);
 
 					// The match must be at a position above zero, so a PNPDeviceID that starts
 					// with the VID text is not counted. Only the VID is checked here; the PID
@@ -544,9 +547,12 @@ namespace USBPowerSensorLibrary
 
 				
 
-			// This overload always waits for a reply, which blocks on models that send none to
-			// START.
-			return (serialPortControl.ReadLine());
+			// These models send no reply to START, so reading here would block. A fixed marker
+			// string is returned instead.
+			if((this.modelNumber == "MA24106A")|| (this.modelNumber == "NI USB-5680"))
+				return("NOREPLY_OK");
+			else
+				return (serialPortControl.ReadLine());
 
 		}  //End function USBPS_SendStart
 
@@ -700,9 +706,8 @@ namespace USBPowerSensorLibrary
 		/// </returns>
 		public string USBPS_SetFrequency(double freqGhz)
 		{
-			// ToString uses the current culture, so a locale that uses a comma as the decimal
-			// separator sends for example "FREQ 2,4".
-			serialPortControl.WriteLine("FREQ " + freqGhz.ToString());
+			// The invariant culture writes the decimal point the sensor reads, e.g. "FREQ 2.4".
+			serialPortControl.WriteLine("FREQ " + freqGhz.ToString(CultureInfo.InvariantCulture));
 			Thread.Sleep(50);
 
 			return(serialPortControl.ReadLine());
@@ -757,12 +762,12 @@ namespace USBPowerSensorLibrary
 				serialPortControl.WriteLine("PWR?");
 				Thread.Sleep(70);
 				// A reply that is not a plain number makes Double.Parse throw, and that exception
-				// is not caught in this method.
+				// is not caught in this method. The sensor writes a decimal point in any culture.
 				svdReply = serialPortControl.ReadLine();
 				// Each reading is in dBm and is turned into milliwatts before averaging, because
 				// dB values do not average linearly. For example, -10 dBm and -20 dBm become 0.1
 				// mW and 0.01 mW.
-				accMWs  += Math.Pow(10,(Double.Parse(svdReply)/10));
+				accMWs  += Math.Pow(10,(Double.Parse(svdReply, CultureInfo.InvariantCulture)/10));
 			}
 
 			 accMWs /= numAvgs;

@@ -40,6 +40,8 @@ public sealed class PowerSensorStandIn : IDisposable
     public string PortName { get; }
     public string Model { get; }
     public string SerialNumber { get; }
+    // A silent stand-in answers nothing, as a device on a sensor's USB ids that does not reply.
+    public bool Silent { get; set; }
 
     public PowerSensorStandIn(string usbIds, string model, string serialNumber, double temperature, params double[] readings)
     {
@@ -99,7 +101,7 @@ public sealed class PowerSensorStandIn : IDisposable
                 }
                 string reply = Answer(line.ToString().Trim());
                 line.Clear();
-                if (reply != null)
+                if (reply != null && !Silent)
                 {
                     byte[] bytes = Encoding.ASCII.GetBytes(reply + "\n");
                     write(master, bytes, bytes.Length);

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 using USBPowerSensorLibrary;
 using Xunit;
 
@@ -21,6 +23,23 @@ public class USBPowerSensorDriverTests
         Assert.True(driver.USBPS_Connect(sensor.PortName));
         try { return command(driver); }
         finally { driver.USBPS_Disconnect(); }
+    }
+
+    // Runs the call in a culture that writes 2.4 as "2,4".
+    private static T InGerman<T>(Func<T> call)
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try { return call(); }
+        finally { CultureInfo.CurrentCulture = culture; }
+    }
+
+    // Runs the call on its own thread, so that a call that never returns fails the test.
+    private static T Within<T>(int seconds, Func<T> call)
+    {
+        var task = Task.Run(call);
+        Assert.True(task.Wait(TimeSpan.FromSeconds(seconds)), "the call did not return");
+        return task.Result;
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
@@ -53,6 +72,7 @@ public class USBPowerSensorDriverTests
     [Fact]
     public void RefreshReportsEachSensorOnceEvenAfterAnotherDriverIsCollected()
     {
+        using var silent = new PowerSensorStandIn(MA24108A_IDS, "MA24108A", "5500007", 25, -10) { Silent = true };
         using var ma24108a = new PowerSensorStandIn(MA24108A_IDS, "MA24108A", "5500003", 25, -10);
         using var ma24106a = new PowerSensorStandIn(MA24106A_IDS, "MA24106A", "5500004", 25, -10);
         using var other = new PowerSensorStandIn("VID_1234&PID_0001", "MA24108A", "5500005", 25, -10);
@@ -63,14 +83,17 @@ public class USBPowerSensorDriverTests
         GC.Collect();
         GC.WaitForPendingFinalizers();
 
+        new USBPowerSensorDriver().USBPS_DisableSensorAutoDetection();
+
+        Within(20, () => { driver.RefreshSensorList(); return reports.Count; });
+        Assert.Equal(2, reports.Count);
         driver.USBPS_EnableSensorAutoDetection();
-        driver.RefreshSensorList();
         driver.RefreshSensorList();
         driver.USBPS_DisableSensorAutoDetection();
 
         Assert.Single(reports, $"MA24108A 5500003 {ma24108a.PortName}");
         Assert.Single(reports, $"MA24106A 5500004 {ma24106a.PortName}");
-        Assert.DoesNotContain(reports, r => r.Contains("5500005"));
+        Assert.DoesNotContain(reports, r => r.Contains("5500005") || r.Contains("5500007"));
     }
 
     [Fact]
@@ -96,7 +119,7 @@ public class USBPowerSensorDriverTests
     [Fact]
     public void StartAndStopGiveTheSensorsReplies()
     {
-        Assert.Equal("NOREPLY_OK", Ask("MA24106A", d => d.USBPS_SendStart(true)));
+        Assert.Equal("NOREPLY_OK NOREPLY_OK", Within(5, () => Ask("MA24106A", d => $"{d.USBPS_SendStart(true)} {d.USBPS_SendStart()}")));
         Assert.Equal("OK OK OK", Ask("MA24108A", d => $"{d.USBPS_SendStart()} {d.USBPS_SendStart(true)} {d.USBPS_SendStop()}"));
     }
 
@@ -111,7 +134,7 @@ public class USBPowerSensorDriverTests
     [Fact]
     public void AveragedPowerAveragesMilliwattsWithinRange()
     {
-        Assert.Equal(-12.596, double.Parse(Ask("MA24108A", d => d.USBPS_GetAvgdPower(2), -10, -20)), 3);
+        Assert.Equal(-13.048, InGerman(() => double.Parse(Ask("MA24108A", d => d.USBPS_GetAvgdPower(2), -10.5, -20))), 3);
         Assert.Equal("Averages out of Range.", new USBPowerSensorDriver().USBPS_GetAvgdPower(0));
         Assert.Equal("Averages out of Range.", new USBPowerSensorDriver().USBPS_GetAvgdPower(257));
     }
@@ -122,7 +145,7 @@ public class USBPowerSensorDriverTests
 
     [Fact]
     public void FrequencySetIsReadBack() =>
-        Assert.Equal("OK 2.4", Ask("MA24126A", d => $"{d.USBPS_SetFrequency(2.4)} {d.USBPS_GetFrequency()}"));
+        Assert.Equal("OK 2.4", InGerman(() => Ask("MA24126A", d => $"{d.USBPS_SetFrequency(2.4)} {d.USBPS_GetFrequency()}")));
 
     [Fact]
     public void ZeroGivesTheSensorsReply() =>
