@@ -455,8 +455,8 @@ namespace USBPowerSensorLibrary
 
 			// Create a new enumerator collection to hold serial ports information. 
 			ArrayList foundSensors = new ArrayList();
-			ManagementClass comPortsHolder;
-			ManagementObjectCollection comPortClassesInstance;
+			ManagementClass comPortClass;
+			ManagementObjectCollection comPortInstances;
 			EnumerationOptions enuOptions;
 
 			try
@@ -473,42 +473,40 @@ namespace USBPowerSensorLibrary
 				enuOptions.EnumerateDeep = true;
 
 				// WMI class that contains windows serial port specification
-				 comPortsHolder = new ManagementClass("Win32_SerialPort");
+				 comPortClass = new ManagementClass("Win32_SerialPort");
 
 				// Create a new instance class
-				comPortClassesInstance = comPortsHolder.GetInstances();
+				comPortInstances = comPortClass.GetInstances();
 
 				// Loop through all serial port classes and look for the
 				// Sensor VID- CY7C63000 (MA24108A), or
 				// Sensor VID- MA24106A
 
-				string str, DeviceIDStr, DeviceIDStr1;
+				string pnpDeviceID;
 
-				foreach (ManagementObject portClass in comPortClassesInstance)
+				foreach (ManagementObject comPort in comPortInstances)
 				{
 
                     // A port whose PNPDeviceID is null gives an empty string and is skipped.
-                    str = Convert.ToString(portClass["PNPDeviceID"]);
+                    pnpDeviceID = Convert.ToString(comPort["PNPDeviceID"]);
 
 					// The match must be at a position above zero, so a PNPDeviceID that starts
 					// with the VID text is not counted. Only the VID is checked here; the PID
 					// strings are not used.
-					if (str.IndexOf(SENSOR_VID[0]) > 0)
+					if (pnpDeviceID.IndexOf(SENSOR_VID[0]) > 0)
 					{
-						DeviceIDStr = portClass["DeviceID"].ToString();
-						foundSensors.Add(DeviceIDStr);
+						foundSensors.Add(comPort["DeviceID"].ToString());
 					}
-					else if (str.IndexOf(SENSOR_VID[1]) > 0)
+					else if (pnpDeviceID.IndexOf(SENSOR_VID[1]) > 0)
 					{
-						DeviceIDStr1 = portClass["DeviceID"].ToString();
-						foundSensors.Add(DeviceIDStr1);
+						foundSensors.Add(comPort["DeviceID"].ToString());
 					}
 
-				}    //End Unit portClass
+				}    //End foreach comPort
 
 
-				comPortsHolder = null;
-				comPortClassesInstance = null;
+				comPortClass = null;
+				comPortInstances = null;
 				enuOptions = null;
 				System.GC.Collect();
 
@@ -516,8 +514,8 @@ namespace USBPowerSensorLibrary
 			catch(Exception)
 			{
 
-				comPortsHolder = null;
-				comPortClassesInstance = null;
+				comPortClass = null;
+				comPortInstances = null;
 				enuOptions = null;
 				System.GC.Collect();
 
