@@ -347,7 +347,7 @@ namespace USBPowerSensorLibrary
 			SerialPort serialComms = new SerialPort();
 			// A port that never replies to IDN? times out instead of blocking the scan.
 			serialComms.ReadTimeout = 1000;
-			string serialNum;
+			string idnReply;
 			string[] splitReply;
 
 			// Workaround for problem where first enumerating of new port causes a access
@@ -410,12 +410,12 @@ namespace USBPowerSensorLibrary
 
 					// Read the IDN reply of the sensor
 
-					serialNum = serialComms.ReadLine();
+					idnReply = serialComms.ReadLine();
 
 					// The IDN reply is expected to be comma separated, with the model at index 1
 					// and the serial number at index 2. A shorter reply throws, and the port is
 					// then not recorded as detected.
-					splitReply = serialNum.Split(new char[] { ',' });
+					splitReply = idnReply.Split(new char[] { ',' });
 
 					serialComms.WriteLine("STOP");
 					Thread.Sleep(100);
