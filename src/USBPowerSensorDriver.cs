@@ -42,7 +42,7 @@ namespace USBPowerSensorLibrary
 		// Used for accessing the serial communications interface.
 		private SerialPort serialPortControl = new SerialPort();
 
-		// CY7C63000 (MA24108A) Sensor VID and PID (continued)
+		// Sensor VIDs and PIDs: CY7C63000 (MA24108A) at index 0, MA24106A at index 1.
 		private static string[] SENSOR_VID;
 		/// <summary>
 		/// These arrays are static and shared by every instance, so the finalizer leaves them be.
@@ -63,7 +63,7 @@ namespace USBPowerSensorLibrary
 		public USBPowerSensorDriver()
 		{
 
-			// CY7C63000 (MA24108A) Sensor VID and PID (continued)
+			// One VID and one PID for each of the two sensor types.
 			SENSOR_PID = new string[2];
             SENSOR_VID = new string[2];
 
