@@ -300,7 +300,7 @@ namespace USBPowerSensorLibrary
 			try
 			{
 
-				ArrayList newPortList = new ArrayList();
+				ArrayList newPortList;
 
 				// The watcher is stopped while ports are probed so that creation events raised
 				// during the probe do not start a second scan. If anything below throws, the catch
